@@ -1,4 +1,5 @@
 using System.Buffers.Binary;
+using System.Collections.Generic;
 using Celeste.Mod.CelesteNet;
 using Celeste.Mod.CelesteNet.Client;
 using Celeste.Mod.CelesteNet.Client.Entities;
@@ -23,6 +24,13 @@ public class CelesteNetNorrilorComponent : CelesteNetGameComponent
     public void Handle(CelesteNetConnection con, DataReady ready)
     {
         SendPaletteSkin();
+    }
+
+    public readonly Dictionary<uint, NorrilorConfig> Configs = new Dictionary<uint, NorrilorConfig>();
+
+    public void Handle(CelesteNetConnection con, DataPlayerNorrilorSkin data)
+    {
+        Configs[data.Player.ID] = data.Config;
     }
 
     public void SendPaletteSkin()
