@@ -312,7 +312,7 @@ namespace Celeste.Mod.draroNia
         private void norrilorPayphone(On.Celeste.Payphone.orig_Update orig, Payphone self)
         {
             DynamicData data = DynamicData.For(self.Sprite);
-            if (!data.Get<bool?>("norrilor_Enable").HasValue) {
+            if (!data.Get<bool?>("norrilor_Enabled").HasValue) {
                 if (CheckSMHPlus()) data.Set("norrilor_Enabled", true);
                 else data.Set("norrilor_Enabled", false);
             }
@@ -598,7 +598,7 @@ namespace Celeste.Mod.draroNia
                 string animation = sprite.CurrentAnimationID;
                 int animationFrame = sprite.CurrentAnimationFrame;
 
-                GFX.SpriteBank.CreateOn(sprite, "player");
+                GFX.SpriteBank.CreateOn(sprite, skin);
                 sprite.Position = position;
                 sprite.SetColor(color);
                 if (animation != "") {
