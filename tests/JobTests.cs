@@ -151,8 +151,8 @@ public class JobTests : Hosted
         Assert.Equal(Calc.HexToColor("#D92126"), trail.Color);
 
         DrawCall[] draws = Draws(() => tutorial.Render(new Vector2(8f, 8f), 1f));
-        Assert.Equal(new[] { "trail of player_playback", "player_playback" }, draws.Take(2).Select(draw => draw.Drawn));
-        Assert.All(draws.Take(2), draw => Assert.Equal(("ColorGradeSingle", Settings.currentColor), (draw.Technique, Pixel(draw.Grade, 15 * 256))));
+        Assert.Equal(new[] { "trail of player_playback", "player_playback" }, draws.Select(draw => draw.Drawn));
+        Assert.All(draws, draw => Assert.Equal(("ColorGradeSingle", Settings.currentColor), (draw.Technique, Pixel(draw.Grade, 15 * 256))));
     }
 
     [Fact]

@@ -538,7 +538,6 @@ namespace Celeste.Mod.draroNia
                 if (self.OnRender != null) self.OnRender();
                 Draw.SpriteBatch.End();
                 Draw.SpriteBatch.Begin();
-                if (Playback.Visible && hasUpdated) Playback.Render();
             }
             else orig(self, position, scale);
 
