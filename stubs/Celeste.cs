@@ -67,6 +67,7 @@ namespace Celeste
 
     public class Player : Entity
     {
+        public const int StStarFly = 19;
         public static readonly Color NormalHairColor = Calc.HexToColor("AC3232"), UsedHairColor = Calc.HexToColor("44B7FF"), TwoDashesHairColor = Calc.HexToColor("FF6DEF");
         public static ParticleType P_DashA = new ParticleType { Color = UsedHairColor }, P_DashB = new ParticleType { Color = TwoDashesHairColor }, P_DashBadB = new ParticleType { Color = Calc.HexToColor("9B3FB5") };
         public readonly PlayerSprite Sprite;

@@ -44,7 +44,7 @@ public class RuleTests : Hosted
     {
         Example.Load("Fenvibex_Norrilor");
         Player player = new Player(PlayerSpriteMode.Madeline) { Dashes = 2 };
-        player.StateMachine.State = 19;
+        player.StateMachine.State = Player.StStarFly;
         player.UpdateHair(false);
         Assert.Equal(Player.TwoDashesHairColor, player.Hair.Color);
         Assert.Equal(Calc.HexToColor("#65D4FE"), player.GetCurrentTrailColor());

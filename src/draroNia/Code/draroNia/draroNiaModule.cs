@@ -299,11 +299,11 @@ namespace Celeste.Mod.draroNia
         {
             orig(self, applyGravity);
             string selection = "";
-            if (!Settings.specialDash && self.StateMachine.State != 19) {
+            if (!Settings.specialDash && self.StateMachine.State != Player.StStarFly) {
                 if (CheckSMHPlus(out selection)) {
 
                     if (selection == "norrilor" || selection == "norrilor_no_backpack") self.Hair.Color = dashes[Math.Min(Math.Max(self.Dashes, 0), 4)];
-                    else if (selection == "norrilorAlter_badeline" && self.StateMachine.State != 19) self.Hair.Color = dashesBadeline[Math.Min(Math.Max(self.Dashes, 0), 4)];
+                    else if (selection == "norrilorAlter_badeline" && self.StateMachine.State != Player.StStarFly) self.Hair.Color = dashesBadeline[Math.Min(Math.Max(self.Dashes, 0), 4)];
 
                 }
             }
