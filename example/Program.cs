@@ -1,4 +1,4 @@
-// The start: does Everest's and the game's part for draroNia, and no more, over the stand-ins in
+// The example: does Everest's and the game's part for draroNia, and no more, over the stand-ins in
 // stubs/. From the repository's root: dotnet run --project example [SkinModHelperPlus skin]
 using System;
 using System.IO;

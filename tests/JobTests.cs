@@ -14,7 +14,7 @@ using Monocle;
 using MonoMod.Utils;
 using Xunit;
 
-// One test a job of the mod, as ../shared/design.md numbers them.
+// One test for each thing the mod does.
 public class JobTests : Hosted
 {
     private static readonly Color Dashes2 = Calc.HexToColor("#65D4FE");
