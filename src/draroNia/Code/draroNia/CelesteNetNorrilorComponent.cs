@@ -41,8 +41,7 @@ public class CelesteNetNorrilorComponent : CelesteNetGameComponent
         if (NorrilorSettings.cNetSyncMode == 0 || NorrilorSettings.cNetSyncMode == 1)
         {
             Logger.Log(LogLevel.Info, "NorrilorSkin", "Sending updated DataPlayerNorrilorSkin!");
-            NorrilorConfig Config = draroNiaModule.PlayerConfig;
-            Ctx.Client.Send(new DataPlayerNorrilorSkin(Ctx.Client.PlayerInfo, Config));
+            Ctx.Client.Send(new DataPlayerNorrilorSkin(Ctx.Client.PlayerInfo, draroNiaModule.PlayerConfig));
         }
     }
 }
